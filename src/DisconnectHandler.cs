@@ -109,10 +109,13 @@ namespace WelsaRio
 				{
 					if (e.SessionID == (int)mySession)
 					{
-						// Exceptions are swallowed here so that the crash-reporter checks below
-						// still run on every pass.
+						// An exception here (the process gone, say) is logged and logs off, and the
+						// crash-reporter checks below still run on every pass.
 						try
 						{
+							// The window and exit state are read anew on each pass.
+							process.Refresh();
+
 							// If disconnects are allowed, a disconnected session falls through to
 							// the window and exit checks instead.
 							if (e.State == WTS_CONNECTSTATE_CLASS.WTSDisconnected && !cleanLogoff)
@@ -134,6 +137,8 @@ namespace WelsaRio
 						}
 						catch (Exception ex)
 						{
+							log("Session " + mySession + ": " + ex.Message);
+							ExitWindowsEx(EWX_FORCE, 0);
 						}
 
 						// These checks run on every pass, whatever the branches above did.
