@@ -104,10 +104,10 @@ namespace WelsaRio
 
 			while (true) {
 
-				ArrayList ar = ListSessions(System.Environment.MachineName);
-				foreach (WTS_SESSION_INFO e in ar)
+				ArrayList sessions = ListSessions(System.Environment.MachineName);
+				foreach (WTS_SESSION_INFO session in sessions)
 				{
-					if (e.SessionID == (int)mySession)
+					if (session.SessionID == (int)mySession)
 					{
 						// An exception here (the process gone, say) is logged and logs off, and the
 						// crash-reporter checks below still run on every pass.
@@ -118,7 +118,7 @@ namespace WelsaRio
 
 							// If disconnects are allowed, a disconnected session falls through to
 							// the window and exit checks instead.
-							if (e.State == WTS_CONNECTSTATE_CLASS.WTSDisconnected && !cleanLogoff)
+							if (session.State == WTS_CONNECTSTATE_CLASS.WTSDisconnected && !cleanLogoff)
 							{
 								log("Session " + mySession + ": WTS Disconnected");
 								ExitWindowsEx(EWX_FORCE, 0);
@@ -176,11 +176,11 @@ namespace WelsaRio
 				{
 					foreach (Process proc in procs)
 					{
-						uint werfaultSessionId;
-						ProcessIdToSessionId((uint)proc.Id, out werfaultSessionId);
+						uint processSessionId;
+						ProcessIdToSessionId((uint)proc.Id, out processSessionId);
 
 						// Check if the process is running in the watched session
-						if (sessionId == werfaultSessionId)
+						if (sessionId == processSessionId)
 						{
 							log("Session " + sessionId + ": WerFault process detected");
 							return true;
