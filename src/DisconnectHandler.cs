@@ -201,9 +201,7 @@ namespace WelsaRio
 				// The file is appended to and closed on each call. A missing folder or a locked
 				// file only loses that line.
 				StreamWriter sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ValnoTo\\dc.log", true);
-				DateTime now = DateTime.Now;
-				string ds = now.ToString("MM/dd/yyyy HH:mm:ss.fff");
-				sw.WriteLine(ds + ": " + s);
+				sw.WriteLine(DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.fff") + ": " + s);
 				sw.Close();
 
 			} catch (Exception e) {} // just ignore errors, this is just for debugging
@@ -212,8 +210,7 @@ namespace WelsaRio
 
 		private static IntPtr OpenServer(String Name)
 		{
-			IntPtr server = WTSOpenServer(Name);
-			return server;
+			return WTSOpenServer(Name);
 		}
 	
 		private static void CloseServer(IntPtr ServerHandle)
